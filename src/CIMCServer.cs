@@ -239,11 +239,11 @@ internal partial class CIMCServer : IImcControlServer, IDisposable
     /// <returns>List of measured points</returns>
     protected unsafe IEnumerable<MeasurementPoint> ConvertData(ArrayArray* Data)
     {
-        // The point count is the byte distance between two native ints divided by 24; for example,
+        // The point count is the byte distance between two native pointers divided by 24; for example,
         // a distance of 72 gives 3 points. These offsets must match the native layout or the count
         // is garbage.
-        byte* Points = (byte*)(*(int*)((byte*)Data + 188)) + 188;
-        int Count = (*(int*)(Points + 4) - *(int*)Points) / 24;
+        byte* Points = *(byte**)((byte*)Data + 188) + 188;
+        int Count = (int)(*(byte**)(Points + sizeof(byte*)) - *(byte**)Points) / 24;
 
         // Callers get null, not an empty sequence, both when there are no points and when
         // ConvertArrays fails.
