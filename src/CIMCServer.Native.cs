@@ -65,6 +65,9 @@ internal partial class CIMCServer : CRemIMCif.IEvents
         }
     }
 
+    /// <summary>
+    /// Raises the heartbeat on each tick of the heartbeat timer
+    /// </summary>
     protected void OnHeartbeatTimer()
     {
         raise_Heartbeat();

@@ -59,7 +59,7 @@ public unsafe class CIMCServerTests
         server.TubeCalibrationEnded += (Side, Text) => raised.Add(Side + " tube " + Text);
         server.InSituCalibrationEnded += Text => raised.Add("in situ " + Text);
         server.PrepareSystemEnded += () => raised.Add("prepared");
-        server.ErrorOccurred += (Error, Text) => raised.Add(Error + " " + (Text ?? "null"));
+        server.ErrorOccurred += (Error, Text) => raised.Add(Error + " " + (Text == null ? "null" : Text));
         fixed (char* text = "ok", empty = "")
         {
             module.MeasurementEnded(text);
