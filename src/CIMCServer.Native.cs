@@ -18,7 +18,7 @@ internal partial class CIMCServer : CRemIMCif.IEvents
         m_Ctrl = CRemIMCif.Create(m_CtrlSink);
         m_Ctrl->Open(m_activeShowMode);
         m_HeartBeatTimer = new CTimer { m_Server = this, Interval = 1000 };
-        m_HeartBeatTimer.Elapsed += HearBeatTimerHandle;
+        m_HeartBeatTimer.Elapsed += HeartbeatTimerHandle;
         m_HeartBeatTimer.Start();
     }
 

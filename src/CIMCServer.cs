@@ -181,13 +181,13 @@ internal partial class CIMCServer : IImcControlServer, IDisposable
     }
 
     /// <summary>
-    /// Handler for the hearbeat timer
+    /// Handler for the heartbeat timer
     /// </summary>
     /// <param name="Sender">Timer instance</param>
     /// <param name="E">Timer arguments</param>
-    public static void HearBeatTimerHandle(object Sender, System.Timers.ElapsedEventArgs E)
+    public static void HeartbeatTimerHandle(object Sender, System.Timers.ElapsedEventArgs E)
     {
-        ((CIMCServer.CTimer)Sender).m_Server.OnHeartbeatTimer();
+        ((CTimer)Sender).m_Server.OnHeartbeatTimer();
     }
 
     /// <summary>
