@@ -56,12 +56,12 @@ internal partial class CIMCServer : CRemIMCif.IEvents
         }
     }
 
-    protected virtual void raise_ErrorOccurred(IMCErrorType value0, string value1)
+    protected virtual void raise_ErrorOccurred(IMCErrorType Error, string Text)
     {
         Action<IMCErrorType, string> errorOccurred = ErrorOccurred;
         if (errorOccurred != null)
         {
-            errorOccurred(value0, value1);
+            errorOccurred(Error, Text);
         }
     }
 

@@ -126,30 +126,30 @@ internal partial class CIMCServer : IImcControlServer, IDisposable
         }
     }
 
-    protected virtual void raise_NewCurveReady(IEnumerable<MeasurementPoint> value0, MeasurementConditions value1, string value2)
+    protected virtual void raise_NewCurveReady(IEnumerable<MeasurementPoint> Points, MeasurementConditions Conditions, string Name)
     {
         Action<IEnumerable<MeasurementPoint>, MeasurementConditions, string> newCurveReady = NewCurveReady;
         if (newCurveReady != null)
         {
-            newCurveReady(value0, value1, value2);
+            newCurveReady(Points, Conditions, Name);
         }
     }
 
-    protected virtual void raise_MeasurementEnded(string value0)
+    protected virtual void raise_MeasurementEnded(string Text)
     {
         Action<string> measurementEnded = MeasurementEnded;
         if (measurementEnded != null)
         {
-            measurementEnded(value0);
+            measurementEnded(Text);
         }
     }
 
-    protected virtual void raise_TubeCalibrationEnded(TSide value0, string value1)
+    protected virtual void raise_TubeCalibrationEnded(TSide Side, string Text)
     {
         Action<TSide, string> tubeCalibrationEnded = TubeCalibrationEnded;
         if (tubeCalibrationEnded != null)
         {
-            tubeCalibrationEnded(value0, value1);
+            tubeCalibrationEnded(Side, Text);
         }
     }
 
@@ -162,12 +162,12 @@ internal partial class CIMCServer : IImcControlServer, IDisposable
         }
     }
 
-    protected virtual void raise_InSituCalibrationEnded(string value0)
+    protected virtual void raise_InSituCalibrationEnded(string Text)
     {
         Action<string> inSituCalibrationEnded = InSituCalibrationEnded;
         if (inSituCalibrationEnded != null)
         {
-            inSituCalibrationEnded(value0);
+            inSituCalibrationEnded(Text);
         }
     }
 
