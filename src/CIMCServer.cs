@@ -267,11 +267,11 @@ internal partial class CIMCServer : IImcControlServer, IDisposable
     /// <summary>
     /// Destructor implementation
     /// </summary>
-    /// <param name="Finalize">whether do actual destruction</param>
-    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool Finalize)
+    /// <param name="Disposing">whether do actual destruction</param>
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool Disposing)
     {
         // Only a true argument stops the server; false does nothing.
-        if (Finalize)
+        if (Disposing)
         {
             StopServer();
         }
