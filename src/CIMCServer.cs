@@ -36,7 +36,6 @@ internal partial class CIMCServer : IImcControlServer, IDisposable
         this.m_OpenFitMode = 0;
         this.m_activeSide = 0;
         this.m_activeShowMode = ShowMode.ShowModelessDialog;
-        this.m_Ctrl = null;
     }
 
     /// <summary>
